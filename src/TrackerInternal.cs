@@ -379,6 +379,8 @@ namespace ZenroRen
             {
                 if (!_debugShow.HasValue)
                 {
+                    // Set before the read, so a message that the read itself shows does not read again.
+                    _debugShow = false;
                     try
                     {
                         _debugShow = Convert.ToBoolean(ReadRegistryObject(RegistryKey, DebugClient, bool.FalseString));
