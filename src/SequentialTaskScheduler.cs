@@ -157,9 +157,9 @@ namespace ZenroRen
         /// <returns></returns>
         internal int GetCurrentlyQueuedTaskCount()
         {
-            // Counts only tasks still waiting in the list; a task the worker has already taken out
-            // and is running is not counted, so 0 can come back before that task ends.
-            int count = 0;
+            // Counts the tasks still waiting in the list and the worker while it runs one, so 0
+            // comes back only once the last task has ended.
+            int count = _delegatesQueuedOrRunning;
             foreach (Task t in GetScheduledTasks())
                 count++;
 

@@ -61,8 +61,7 @@ namespace ZenroRen
                 _logFile = Path.Combine(Path.GetTempPath(), "Pelnero", "TB_Wait.bin");
             }
 
-            // This file holds the path of the event log, and later only the most recent debug
-            // message, because ShowDebugMessage writes over it each time.
+            // This file holds the path of the event log, followed by every debug message.
             _tmpLogFile = Path.GetTempFileName();
             File.AppendAllLines(_tmpLogFile, new String[] { _logFile });
 
@@ -224,11 +223,10 @@ namespace ZenroRen
                     else
                     {
                         string trunc_custom = customdata;
-                        // Custom data over 400 characters is cut to 399, for example a
-                        // 1000-character string becomes 399 characters.
+                        // Custom data over 400 characters is cut to 400.
                         if (trunc_custom.Length > 400)
                         {
-                            trunc_custom = trunc_custom.Substring(0, 399);
+                            trunc_custom = trunc_custom.Substring(0, 400);
                         }
 
                         if (now)
@@ -371,9 +369,8 @@ namespace ZenroRen
         /// <param name="msg">Message to display</param>
         private void ShowDebugMessage(string msg)
         {
-            // Runs before the try block, so a failure writing this file goes back to the caller;
-            // every message replaces the one before it.
-            File.WriteAllLines(_tmpLogFile, new String[] { msg });
+            // Runs before the try block, so a failure writing this file goes back to the caller.
+            File.AppendAllLines(_tmpLogFile, new String[] { msg });
 
             try
             {
@@ -418,24 +415,23 @@ namespace ZenroRen
 
             if (basekey != null)
             {
-                // An empty HKCU value falls back to HKLM; when the HKCU key itself is missing,
-                // HKLM is never checked and the default is used.
                 temp = (string)basekey.GetValue(value);
-
-                if (string.IsNullOrWhiteSpace(temp))
-                {
-                    basekey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32);
-                    basekey = basekey.OpenSubKey(key);
-
-                    if (basekey != null)
-                    {
-                        temp = (string)basekey.GetValue(value, default_value);
-                    }
-                }
             }
-            else
+
+            // A missing or empty HKCU value falls back to HKLM.
+            if (string.IsNullOrWhiteSpace(temp))
             {
-                ShowDebugMessage("Registry Key/Value was not found: " + value);
+                basekey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32);
+                basekey = basekey.OpenSubKey(key);
+
+                if (basekey != null)
+                {
+                    temp = (string)basekey.GetValue(value, default_value);
+                }
+                else
+                {
+                    ShowDebugMessage("Registry Key/Value was not found: " + value);
+                }
             }
 
             if (!string.IsNullOrWhiteSpace(temp))
@@ -519,19 +515,23 @@ namespace ZenroRen
             {
                 SubmissionEvent sme = sendEvents[key];
 
-                if (string.IsNullOrWhiteSpace(sme.Cust))
+                // Each counted event is sent as many times as it was saved.
+                for (int i = 0; i < sme.Count; i++)
                 {
-                    //Sessionless logging
-                    eResult = TBApp.EventTrack(sme.Module, sme.Name, _sessionID, false);
+                    if (string.IsNullOrWhiteSpace(sme.Cust))
+                    {
+                        //Sessionless logging
+                        eResult = TBApp.EventTrack(sme.Module, sme.Name, _sessionID, false);
+                    }
+                    else
+                    {
+                        eResult = TBApp.EventTrackTxt(sme.Module, sme.Name, sme.Cust, _sessionID, false);
+                    }
+                    if (eResult != GenericReturn.TB_SUCCESS)
+                    {
+                        ShowDebugMessage("Failed Transmitting Events: " + eResult.ToString());
+                    }
                 }
-                else
-                {
-                    eResult = TBApp.EventTrackTxt(sme.Module, sme.Name, sme.Cust, _sessionID, false);
-                }
-                if (eResult != GenericReturn.TB_SUCCESS)
-                {
-                    ShowDebugMessage("Failed Transmitting Events: " + eResult.ToString());
-                }                
             }
 
             eResult = TBApp.StartAutoSync(true);
