@@ -235,7 +235,8 @@ namespace ZenroRen
                         }
                         else
                         {
-                            File.AppendAllText(_logFile, _module + FileDataDelim + eventname + FileDataDelim + trunc_custom + System.Environment.NewLine);
+                            // Line breaks become spaces, so the event stays on one line of the file.
+                            File.AppendAllText(_logFile, _module + FileDataDelim + eventname + FileDataDelim + trunc_custom.Replace('\r', ' ').Replace('\n', ' ') + System.Environment.NewLine);
                         }
                     }
 
@@ -553,12 +554,12 @@ namespace ZenroRen
 
             foreach (string s in lines)
             {
-                // A line with no delimiter gives only one part, so reading dataLine[1] throws and
-                // stops the whole batch.
-                dataLine = s.Split(new char[]{FileDataDelim});
+                // At most three parts, so a delimiter in the custom data stays in it; a line with no
+                // delimiter is passed over.
+                dataLine = s.Split(new char[]{FileDataDelim}, 3);
                 string eventline = s;
 
-                if (!string.IsNullOrWhiteSpace(eventline) )
+                if (!string.IsNullOrWhiteSpace(eventline) && dataLine.Length > 1)
                 {
                     // The whole line is the key, so module, name and custom data must all match to
                     // be counted together; for example, three identical "mod|open" lines become

@@ -103,6 +103,22 @@ namespace ZenroRen.Tests
         }
 
         [Fact]
+        public void SavedCustomDataWithDelimiterOrLineBreak_IsSentWholeOnALaterDay()
+        {
+            Tracker.Start("dxprint", "SN-1");
+            Tracker.TrackEvent("note", "a|b");
+            Tracker.TrackEvent("note", "line 1\nline 2");
+            Tracker.StopTracking();
+            File.AppendAllLines(Waiting, new[] { "no delimiter" });
+            File.SetLastWriteTime(Waiting, DateTime.Now.Date.AddDays(-1));
+
+            Tracker.Start("dxprint", "SN-1");
+            Tracker.StopTracking();
+
+            Assert.Equal(new[] { "dxprint|note|a|b", "dxprint|note|line 1 line 2" }, Lines(Sent).OrderBy(l => l));
+        }
+
+        [Fact]
         public void CustomDataOver400Characters_IsCutTo400()
         {
             Tracker.Start("dxprint", "SN-1");
@@ -139,6 +155,17 @@ namespace ZenroRen.Tests
             tracker.QueueItem(Tuple.Create(ETrackerAction.ForceTrack, new List<object>() { "late", null }));
             tracker.WaitForTaskToComplete();
             Assert.Empty(Lines(Waiting));
+        }
+
+        [Fact]
+        public void WaitForTaskToComplete_WaitsForTheTaskThatIsRunning()
+        {
+            ThreadQueueFactory queue = new ThreadQueueFactory();
+            bool done = false;
+            queue.AddTask(o => { Thread.Sleep(500); done = true; }, null);
+            Thread.Sleep(100);
+            queue.WaitForTaskToComplete();
+            Assert.True(done);
         }
 
         [Fact]
