@@ -417,6 +417,7 @@ namespace ZenroRen
             if (basekey != null)
             {
                 temp = (string)basekey.GetValue(value);
+                basekey.Dispose();
             }
 
             // A missing or empty HKCU value falls back to HKLM.
@@ -428,6 +429,7 @@ namespace ZenroRen
                 if (basekey != null)
                 {
                     temp = (string)basekey.GetValue(value, default_value);
+                    basekey.Dispose();
                 }
                 else
                 {
@@ -542,9 +544,10 @@ namespace ZenroRen
                 ShowDebugMessage("Failed turning on AutoSync: " + eResult.ToString());
             }
 
-            // The moved file is deleted even when some events failed to send, so those events are
-            // lost rather than sent again later.
+            // The moved file and its random folder are deleted even when some events failed to
+            // send, so those events are lost rather than sent again later.
             File.Delete(filename);
+            Directory.Delete(Path.GetDirectoryName(filename));
         }
 
         private Dictionary<string, SubmissionEvent> BuildSubmissionData(List<string> lines)
