@@ -42,11 +42,11 @@ namespace ZenroRen
         string _tmpLogFile;
 
         // Handle for tracker;
-        TrackerQueue _birdIsTheWord;
+        TrackerQueue _queue;
 
         public TrackerInternal()
         {
-            _birdIsTheWord = new TrackerQueue(this);
+            _queue = new TrackerQueue(this);
 
             _sn = string.Empty;
             _sessionID = string.Empty;
@@ -72,7 +72,7 @@ namespace ZenroRen
           
         internal void QueueItem(Tuple<ETrackerAction, List<object>> queueThis)
         {
-            _birdIsTheWord.Enqueue(queueThis);
+            _queue.Enqueue(queueThis);
         }
 
         internal void Start(string module, string serial)
@@ -452,12 +452,12 @@ namespace ZenroRen
         {
             // Sending happens at most once a day: only when the file was last written before
             // midnight today and a module is running.
-            FileInfo ohLookItsTheOldLog = new FileInfo(_logFile);
+            FileInfo oldLogFile = new FileInfo(_logFile);
 
             //File needs to be outdated and we need to have started and not stopped yet.
-            if (ohLookItsTheOldLog.Exists && _module != null)
+            if (oldLogFile.Exists && _module != null)
             {
-                if(ohLookItsTheOldLog.LastWriteTime < DateTime.Now.Date)
+                if(oldLogFile.LastWriteTime < DateTime.Now.Date)
                 {
                     ProcessSavedEvents();
                 }
@@ -465,7 +465,7 @@ namespace ZenroRen
             else
             {
                 //Make sure the directory exists so we have no issues with tracking events
-                string dir = Path.GetDirectoryName(ohLookItsTheOldLog.FullName);
+                string dir = Path.GetDirectoryName(oldLogFile.FullName);
                 if(!Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
@@ -592,7 +592,7 @@ namespace ZenroRen
 
         internal void WaitForTaskToComplete()
         {
-            _birdIsTheWord.WaitForTaskToComplete();
+            _queue.WaitForTaskToComplete();
         }
     }
 }

@@ -10,15 +10,15 @@ namespace ZenroRen
     internal class TrackerQueue
     {
         // Thunk to make this call tracker internal
-        private TrackerInternal _takeMeOn; 
+        private TrackerInternal _tracker; 
 
-        private ThreadQueueFactory _coalMine;
+        private ThreadQueueFactory _threadQueue;
 
         internal TrackerQueue(TrackerInternal callObject)
         {
-            _takeMeOn = callObject;
+            _tracker = callObject;
             // Starts out closed, so anything queued before the first Start is dropped.
-            _coalMine = new ThreadQueueFactory(false);
+            _threadQueue = new ThreadQueueFactory(false);
         }
 
         /// <summary>
@@ -33,19 +33,19 @@ namespace ZenroRen
             if (item.Item1 == ETrackerAction.Start)
             {   // Since no-one can get a start unless they stop, this should
                 // always yield the correct results
-                _coalMine.AllowItemsAdded = true;
+                _threadQueue.AllowItemsAdded = true;
             }
-            _coalMine.AddTask(GetCallBack(), item);
+            _threadQueue.AddTask(GetCallBack(), item);
 
             if(item.Item1 == ETrackerAction.Stop)
             {
-                _coalMine.AllowItemsAdded = false;
+                _threadQueue.AllowItemsAdded = false;
             }
         }
 
         public void WaitForTaskToComplete()
         {
-            _coalMine.WaitForTaskToComplete();
+            _threadQueue.WaitForTaskToComplete();
         }
 
         /// <summary>
@@ -79,27 +79,27 @@ namespace ZenroRen
                             case ETrackerAction.Start:
                                 module = (string)tuple.Item2[0];
                                 string serial = (string)tuple.Item2[1];
-                                _takeMeOn.Start(module, serial);
+                                _tracker.Start(module, serial);
                             break;
                             case ETrackerAction.Stop:
-                                _takeMeOn.StopTracking();
+                                _tracker.StopTracking();
                             break;
                             case ETrackerAction.Track:
-                                module = (string)tuple.Item2[0];
-                                eventname = (string)tuple.Item2[1];
+                                eventname = (string)tuple.Item2[0];
+                                custom = (string)tuple.Item2[1];
                                 force = (bool)tuple.Item2[2];
-                                _takeMeOn.TrackEvent(module, eventname, force);
+                                _tracker.TrackEvent(eventname, custom, force);
                             break;
                             case ETrackerAction.ForceTrack:
-                                module = (string)tuple.Item2[0];
-                                eventname = (string)tuple.Item2[1];
-                                _takeMeOn.ForceTrack(module, eventname);
+                                eventname = (string)tuple.Item2[0];
+                                custom = (string)tuple.Item2[1];
+                                _tracker.ForceTrack(eventname, custom);
                             break;
                             case ETrackerAction.OverrideModTrack:
                                 module = (string)tuple.Item2[0];
                                 eventname = (string)tuple.Item2[1];
                                 custom = (string)tuple.Item2[2];
-                                _takeMeOn.OverrideTrack(module, eventname, custom);
+                                _tracker.OverrideTrack(module, eventname, custom);
                             break;
                             default:
                                 Console.WriteLine("Unexpected ZenroRen action request ingored.");
