@@ -166,8 +166,7 @@ namespace ZenroRen
                     {
                         GenericReturn stopResult = GenericReturn.TB_SUCCESS;
 
-                        // The session ID is never set in the code shown, so only TBApp.Stop
-                        // actually runs here.
+                        // The session ID is never set, so only TBApp.Stop actually runs here.
                         if (!string.IsNullOrWhiteSpace(_sessionID))
                         {
                             stopResult = TBApp.SessionStop(_sessionID);
@@ -555,12 +554,11 @@ namespace ZenroRen
             Dictionary<string,SubmissionEvent> sendEvent = new Dictionary<string,SubmissionEvent>();
             string[] dataLine = null;
 
-            foreach (string s in lines)
+            foreach (string eventline in lines)
             {
                 // At most three parts, so a delimiter in the custom data stays in it; a line with no
                 // delimiter is passed over.
-                dataLine = s.Split(new char[]{FileDataDelim}, 3);
-                string eventline = s;
+                dataLine = eventline.Split(new char[]{FileDataDelim}, 3);
 
                 if (!string.IsNullOrWhiteSpace(eventline) && dataLine.Length > 1)
                 {
